@@ -1,0 +1,88 @@
+using System;
+using System.Runtime.InteropServices;
+
+namespace SyriRen
+{
+    //量化数据回调参数
+    public class QuantData
+    {
+        public DateTime[] ArrDateTime;//日期列
+        public string[] ArrWindCode;//代码列
+        public string[] ArrWindFields;//字段列表
+        /// <summary>
+        /// Holds the value matrix as a plain object, so its element type is not fixed by this
+        /// class.
+        /// </summary>
+        public object MatrixData; //embeded way to return data 
+    }
+    //量化事件泛型
+    public class QuantEvent
+    {
+        public int Version;//版本号
+        public eWQEventType EventType;//事件类型
+        public eWQErr ErrCode;//错误码 
+        public long RequestID;//请求标识
+        public long EventID;//事件编码 唯一
+        public QuantData quantData; //量化数据
+    }
+
+    //量化回调辅助类
+    //内部使用，将Native接口回调转为.Net事件回调
+    internal partial class QuantCallbackHelper:IDisposable
+    {
+        public delegate int ONQUANTCALLBACKHELPER(QuantCallbackHelper helper, QuantEvent quantEvent);
+
+        public readonly GalveRenCallback ManagedQuantCallback;
+
+        private readonly ONQUANTCALLBACKHELPER _fnHelperCallback;
+        private  NATIVEQUANTCALLBACK _delegateNativeCallback;
+
+        private int _nMaxCallCount;
+        private int _nCallCount;
+        private unsafe void* _hLogonEvent;
+
+        public unsafe QuantCallbackHelper(ONQUANTCALLBACKHELPER arg_helperCallback, GalveRenCallback arg_mangedCallback, int arg_nMaxCallCount)
+        {
+            _fnHelperCallback = arg_helperCallback;
+            _nMaxCallCount = arg_nMaxCallCount;
+            _nCallCount = 0;
+            ManagedQuantCallback = arg_mangedCallback;
+            // Held in a field so the delegate stays reachable as long as this helper does; native
+            // code holding a marshaled delegate does not keep it alive.
+            _delegateNativeCallback = new NATIVEQUANTCALLBACK(this._NativeCallback);
+        }
+
+        private void lp()
+        {
+
+        }
+
+        public int MaxCallCount
+        {
+            get { return _nMaxCallCount; }
+        }
+
+        public int CallCount
+        {
+            get { return _nCallCount; }
+        }
+
+        public unsafe void* LogonEvent
+        {
+            get { return _hLogonEvent; }
+        }
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool s)
+        {
+        }
+
+        public void Dispose()
+        {
+            Dispose(true);
+            // After explicit disposal, the runtime skips any finalizer for this instance.
+            GC.SuppressFinalize(this);
+
+        }
+
+
+    }
+}
