@@ -57,8 +57,8 @@ namespace SyriRen
 		}
 		public long WSI(string windcode, string indicators, DateTime dtimeBegin, DateTime dtimeEnd, string @params, GalveRenCallback callback)
 		{
-			string strBeginTime = dtimeBegin.ToString("yyyy-MM-dd");
-			string strEndTime = dtimeEnd.ToString("yyyy-MM-dd");
+			string strBeginTime = dtimeBegin.ToString("yyyy-MM-dd HH:mm:ss");
+			string strEndTime = dtimeEnd.ToString("yyyy-MM-dd HH:mm:ss");
 			return this.WSI(windcode, indicators, strBeginTime, strEndTime, @params, callback);
 		}
 		public long WUPF(string portfolioName, DateTime TradeDate, string WindCode, string Quantity, string CostPrice, string @params, GalveRenCallback callback)
@@ -102,6 +102,58 @@ namespace SyriRen
 			int tradeVolume = TradeVol;
 			// The volume is sent as decimal text, e.g. 500 becomes "500".
 			return this.BktOrder(strTradeTime, SecurityCode, TradeSide, tradeVolume.ToString(), @params, callback);
+		}
+		public long WSD(string windcode, string indicators, string beginTime, string endTime, string @params, GalveRenCallback callback)
+		{
+			return this._SendRequest(callback, fn => FcnGalveRen.WSD(windcode, indicators, beginTime, endTime, @params, fn));
+		}
+		public long WST(string windcode, string indicators, string beginTime, string endTime, string @params, GalveRenCallback callback)
+		{
+			return this._SendRequest(callback, fn => FcnGalveRen.WST(windcode, indicators, beginTime, endTime, @params, fn));
+		}
+		public long WSI(string windcode, string indicators, string beginTime, string endTime, string @params, GalveRenCallback callback)
+		{
+			return this._SendRequest(callback, fn => FcnGalveRen.WSI(windcode, indicators, beginTime, endTime, @params, fn));
+		}
+		public long WUPF(string portfolioName, string TradeDate, string WindCode, string Quantity, string CostPrice, string @params, GalveRenCallback callback)
+		{
+			return this._SendRequest(callback, fn => FcnGalveRen.WUPF(portfolioName, TradeDate, WindCode, Quantity, CostPrice, @params, fn));
+		}
+		public long TDays(string beginTime, string endTime, string @params, GalveRenCallback callback)
+		{
+			return this._SendRequest(callback, fn => FcnGalveRen.TDays(beginTime, endTime, @params, fn));
+		}
+		public long TDaysOffset(string beginTime, int offset, string @params, GalveRenCallback callback)
+		{
+			return this._SendRequest(callback, fn => FcnGalveRen.TDaysOffset(beginTime, offset, @params, fn));
+		}
+		public long TDaysCount(string beginTime, string endTime, string @params, GalveRenCallback callback)
+		{
+			return this._SendRequest(callback, fn => FcnGalveRen.TDaysCount(beginTime, endTime, @params, fn));
+		}
+		public long EDB(string windcode, string beginTime, string endTime, string @params, GalveRenCallback callback)
+		{
+			return this._SendRequest(callback, fn => FcnGalveRen.EDB(windcode, beginTime, endTime, @params, fn));
+		}
+		public long BktStart(string StrategyName, string StartDate, string EndDate, string @params, GalveRenCallback callback)
+		{
+			return this._SendRequest(callback, fn => FcnGalveRen.BktStart(StrategyName, StartDate, EndDate, @params, fn));
+		}
+		public long BktQuery(string qrycode, string qrytime, string @params, GalveRenCallback callback)
+		{
+			return this._SendRequest(callback, fn => FcnGalveRen.BktQuery(qrycode, qrytime, @params, fn));
+		}
+		public long BktOrder(string TradeTime, string SecurityCode, string TradeSide, string TradeVol, string @params, GalveRenCallback callback)
+		{
+			return this._SendRequest(callback, fn => FcnGalveRen.BktOrder(TradeTime, SecurityCode, TradeSide, TradeVol, @params, fn));
+		}
+		//发送请求, 并记录其回调;
+		private long _SendRequest(GalveRenCallback arg_callback, Func<long, long> arg_fnRequest)
+		{
+			QuantCallbackHelper helper = (arg_callback == null) ? null : new QuantCallbackHelper(new QuantCallbackHelper.ONQUANTCALLBACKHELPER(this._OnHelperCallback), arg_callback, 1);
+			long nWQId = arg_fnRequest((helper == null) ? 0L : helper.GetNativeCallback());
+			this._RecordOneCallback(nWQId, helper);
+			return nWQId;
 		}
 		//显式取消一个特定的请求,或全部取消;
 		public eWQErr CancelRequest(long arg_nWQID)

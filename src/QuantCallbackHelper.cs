@@ -52,6 +52,31 @@ namespace SyriRen
             _delegateNativeCallback = new NATIVEQUANTCALLBACK(this._NativeCallback);
         }
 
+        //取得交给底层接口的回调指针
+        public long GetNativeCallback()
+        {
+            return (long)Marshal.GetFunctionPointerForDelegate(_delegateNativeCallback);
+        }
+
+        //将底层事件转为QuantEvent
+        private unsafe int _NativeCallback(WQEvent* arg_pEvent)
+        {
+            QuantData quantData = new QuantData();
+            quantData.ArrDateTime = Array.ConvertAll(new ReadOnlySpan<double>(arg_pEvent->Dates, arg_pEvent->DateCount).ToArray(), DateTime.FromOADate);
+            quantData.ArrWindCode = new string(arg_pEvent->Codes).Split(',', StringSplitOptions.RemoveEmptyEntries);
+            quantData.ArrWindFields = new string(arg_pEvent->Fields).Split(',', StringSplitOptions.RemoveEmptyEntries);
+            quantData.MatrixData = new ReadOnlySpan<double>(arg_pEvent->Values, arg_pEvent->ValueCount).ToArray();
+            QuantEvent quantEvent = new QuantEvent();
+            quantEvent.Version = arg_pEvent->Version;
+            quantEvent.EventType = (eWQEventType)arg_pEvent->EventType;
+            quantEvent.ErrCode = (eWQErr)arg_pEvent->ErrCode;
+            quantEvent.RequestID = arg_pEvent->RequestID;
+            quantEvent.EventID = arg_pEvent->EventID;
+            quantEvent.quantData = quantData;
+            _nCallCount++;
+            return _fnHelperCallback(this, quantEvent);
+        }
+
         private void lp()
         {
 
