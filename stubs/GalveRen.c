@@ -151,8 +151,9 @@ long long TDaysCount(str begin, str end, str options, long long fn) {
 }
 long long TDaysOffset(str begin, int offset, str options, long long fn) {
 	long long t;
+	int step = offset > 0 ? 1 : -1;
 	if (when(begin, &t)) return -1;
-	for (t -= t % 86400; offset; offset -= trading(t) * (offset > 0 ? 1 : -1)) t += offset > 0 ? 86400 : -86400;
+	for (t -= t % 86400; offset; offset -= trading(t) * step) t += step * 86400;
 	Req *r = event(1, "", "", 1, 0);
 	r->e.Dates[0] = ole(t);
 	return post(r, fn);
