@@ -41,12 +41,12 @@ namespace SyriRen
         private int _nCallCount;
         private unsafe void* _hLogonEvent;
 
-        public unsafe QuantCallbackHelper(ONQUANTCALLBACKHELPER arg_helperCallback, GalveRenCallback arg_mangedCallback, int arg_nMaxCallCount)
+        public unsafe QuantCallbackHelper(ONQUANTCALLBACKHELPER arg_helperCallback, GalveRenCallback arg_managedCallback, int arg_nMaxCallCount)
         {
             _fnHelperCallback = arg_helperCallback;
             _nMaxCallCount = arg_nMaxCallCount;
             _nCallCount = 0;
-            ManagedQuantCallback = arg_mangedCallback;
+            ManagedQuantCallback = arg_managedCallback;
             // Held in a field so the delegate stays reachable as long as this helper does; native
             // code holding a marshaled delegate does not keep it alive.
             _delegateNativeCallback = new NATIVEQUANTCALLBACK(this._NativeCallback);
@@ -96,7 +96,7 @@ namespace SyriRen
         {
             get { return _hLogonEvent; }
         }
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool s)
+        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
         }
 
