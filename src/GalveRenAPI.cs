@@ -99,9 +99,8 @@ namespace SyriRen
 		public long BktOrder(DateTime TradeTime, string SecurityCode, string TradeSide, int TradeVol, string @params, GalveRenCallback callback)
 		{
 			string strTradeTime = TradeTime.ToString("yyyy-MM-dd HH:mm:ss");
-			int tradeVolume = TradeVol;
 			// The volume is sent as decimal text, e.g. 500 becomes "500".
-			return this.BktOrder(strTradeTime, SecurityCode, TradeSide, tradeVolume.ToString(), @params, callback);
+			return this.BktOrder(strTradeTime, SecurityCode, TradeSide, TradeVol.ToString(), @params, callback);
 		}
 		public long WSD(string windcode, string indicators, string beginTime, string endTime, string @params, GalveRenCallback callback)
 		{
