@@ -16,7 +16,7 @@ namespace SyriRen
 		public unsafe GalveRenAPI(GalveRenCallback fnCallback)
 		{
 			this._dtOneCallbackHelper = new Dictionary<long, QuantCallbackHelper>();
-			QuantCallbackHelper helper = new QuantCallbackHelper(new QuantCallbackHelper.ONQUANTCALLBACKHELPER(this._OnHelperCallback), fnCallback, -1);
+			QuantCallbackHelper helper = new QuantCallbackHelper(this._OnHelperCallback, fnCallback, -1);
 			// Keeps the helper referenced by this instance after its native callback is handed to
 			// the native side.
 			this._GlobalCallbackHelper = helper;
@@ -32,7 +32,7 @@ namespace SyriRen
 		}
 		public unsafe eWQErr SetEventHandler(GalveRenCallback fnCallback)
 		{
-			QuantCallbackHelper helper = new QuantCallbackHelper(new QuantCallbackHelper.ONQUANTCALLBACKHELPER(this._OnHelperCallback), fnCallback, -1);
+			QuantCallbackHelper helper = new QuantCallbackHelper(this._OnHelperCallback, fnCallback, -1);
 			this._GlobalCallbackHelper = helper;
 			return (eWQErr)FcnGalveRen.SetEventHandler(helper.GetNativeCallback());
 		}
@@ -149,7 +149,7 @@ namespace SyriRen
 		//发送请求, 并记录其回调;
 		private long _SendRequest(GalveRenCallback arg_callback, Func<long, long> arg_fnRequest)
 		{
-			QuantCallbackHelper helper = (arg_callback == null) ? null : new QuantCallbackHelper(new QuantCallbackHelper.ONQUANTCALLBACKHELPER(this._OnHelperCallback), arg_callback, 1);
+			QuantCallbackHelper helper = (arg_callback == null) ? null : new QuantCallbackHelper(this._OnHelperCallback, arg_callback, 1);
 			long nWQId = arg_fnRequest((helper == null) ? 0L : helper.GetNativeCallback());
 			this._RecordOneCallback(nWQId, helper);
 			return nWQId;

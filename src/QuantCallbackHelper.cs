@@ -49,7 +49,7 @@ namespace SyriRen
             ManagedQuantCallback = arg_managedCallback;
             // Held in a field so the delegate stays reachable as long as this helper does; native
             // code holding a marshaled delegate does not keep it alive.
-            _delegateNativeCallback = new NATIVEQUANTCALLBACK(this._NativeCallback);
+            _delegateNativeCallback = this._NativeCallback;
         }
 
         //取得交给底层接口的回调指针
