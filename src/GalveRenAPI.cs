@@ -1,8 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.Runtime.InteropServices;
 using System.Threading;
-using SyriRen;
 
 namespace SyriRen
 {
@@ -13,7 +11,7 @@ namespace SyriRen
 		private readonly Dictionary<long, QuantCallbackHelper> _dtSubCallbackHelper;
 
 		//构造函数, 保存回调指针并注册到底层接口;
-		public unsafe GalveRenAPI(GalveRenCallback fnCallback)
+		public GalveRenAPI(GalveRenCallback fnCallback)
 		{
 			this._dtOneCallbackHelper = new Dictionary<long, QuantCallbackHelper>();
 			QuantCallbackHelper helper = new QuantCallbackHelper(this._OnHelperCallback, fnCallback, -1);
@@ -26,11 +24,11 @@ namespace SyriRen
 		{
 			this._dtOneCallbackHelper = new Dictionary<long, QuantCallbackHelper>();
 		}
-		private unsafe void ReleaseEventHandler()
+		private void ReleaseEventHandler()
 		{
 			FcnGalveRen.SetEventHandler(0L);
 		}
-		public unsafe eWQErr SetEventHandler(GalveRenCallback fnCallback)
+		public eWQErr SetEventHandler(GalveRenCallback fnCallback)
 		{
 			QuantCallbackHelper helper = new QuantCallbackHelper(this._OnHelperCallback, fnCallback, -1);
 			this._GlobalCallbackHelper = helper;
@@ -211,7 +209,6 @@ namespace SyriRen
 			}
 		}
 		//清除一个或全部子回调记录;
-		[return: MarshalAs(UnmanagedType.U1)]
 		private bool _CancelSubCallback(long arg_nWQId)
 		{
 			Monitor.Enter(this._dtOneCallbackHelper);
@@ -248,7 +245,7 @@ namespace SyriRen
 			// A null helper yields -1 instead of invoking anything.
 			return -1;
 		}
-		protected virtual unsafe void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+		protected virtual void Dispose(bool disposing)
 		{
 			// Dispose(false) leaves the native handler as it is; only an explicit Dispose passes 0
 			// to the native side.

@@ -96,7 +96,7 @@ namespace SyriRen
         {
             get { return _hLogonEvent; }
         }
-        protected virtual void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected virtual void Dispose(bool disposing)
         {
         }
 
